@@ -8,8 +8,8 @@ namespace PaintDude
     // config.txt na pasta de instalação, uma chave=valor por linha.
     static class Config
     {
-        public const string Site = "https://publisher-site.example";
-        public const string Pagina = "https://publisher-site.example/paintdude/";
+        public const string Site = "https://soltevik.example";
+        public const string Pagina = "https://soltevik.example/paintdude/";
 
         static string Arquivo { get { return Path.Combine(Instalacao.Raiz, "config.txt"); } }
 
