@@ -172,10 +172,11 @@ window.chrome.webview = { postMessage: m => window.__paintdudeWebView(JSON.strin
             string porta = Path.Combine(env.Dados, "DevToolsActivePort");
             File.Delete(porta);
             c.chromium = Process.Start(new ProcessStartInfo(env.Navegador, string.Join(" ",
-                "--remote-debugging-port=0", "\"--user-data-dir=" + env.Dados + "\"", "--app=about:blank",
+                "--remote-debugging-port=0", "\"--user-data-dir=" + env.Dados + "\"", "--app=data:,",
                 $"--window-position={lugar.X},{lugar.Y}", $"--window-size={lugar.Width},{lugar.Height}",
                 "--no-first-run", "--no-default-browser-check", "--disable-background-networking", "--disable-component-update",
-                "--disable-sync", "--disable-gpu", "--password-store=basic", "--no-sandbox")) { UseShellExecute = false });
+                "--disable-sync", "--disable-gpu", "--password-store=basic", "--log-level=3",
+                Environment.UserName == "root" ? "--no-sandbox --test-type" : "")) { UseShellExecute = false }); // o Chromium não abre como root com a sandbox
             AppDomain.CurrentDomain.ProcessExit += (s, e) => c.Fechar();
 
             // O Chromium diz a porta e o caminho do DevTools num arquivo da pasta de dados.
