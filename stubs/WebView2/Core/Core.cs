@@ -216,7 +216,7 @@ window.chrome.webview = { postMessage: m => window.__paintdudeWebView(JSON.strin
 
         internal void Fechar()
         {
-            try { if (chromium != null && !chromium.HasExited) chromium.Kill(); } catch { }
+            try { if (chromium != null && !chromium.HasExited) { chromium.Kill(); chromium.WaitForExit(10000); } } catch { }
             try { ws?.Dispose(); } catch { }
         }
 
