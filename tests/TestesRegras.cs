@@ -77,8 +77,7 @@ namespace PaintDude.Testes
         {
             var info = new Atualizador.Info { VersaoTexto = "9.9.9", Endereco = "https://outro.site/PaintDude.exe", Sha256 = "00" };
             Assert.ThrowsAny<InvalidOperationException>(() => Atualizador.Baixar(info).GetAwaiter().GetResult());
-            string site = Environment.GetEnvironmentVariable("PAINTDUDE_SITE_TESTE");
-            if (site == null) return;   // o site substituto (stubs/site) só roda quando .ci/run o liga
+            string site = Environment.GetEnvironmentVariable("PAINTDUDE_SITE_TESTE");   // o site substituto que rodar.sh liga
             Environment.SetEnvironmentVariable("PAINTDUDE_SITE", site);
             try
             {
