@@ -152,7 +152,10 @@ namespace Windows.Media.Ocr
 
         public static uint MaxImageDimension => 10000;
 
-        // Os idiomas que o tesseract tem, com a etiqueta BCP-47 achada pelo nome de três letras.
+        // Os idiomas que o tesseract tem, com a etiqueta BCP-47 achada pelo nome de três letras;
+        // perguntados ao tesseract uma vez só.
+        private static readonly Lazy<Dictionary<string, Language>> idiomas = new Lazy<Dictionary<string, Language>>(Idiomas);
+
         private static Dictionary<string, Language> Idiomas()
         {
             var saida = Rodar("--list-langs").Split('\n').Skip(1).Select(l => l.Trim()).Where(l => l.Length > 0);
@@ -166,11 +169,11 @@ namespace Windows.Media.Ocr
             return d;
         }
 
-        public static IReadOnlyList<Language> AvailableRecognizerLanguages => Idiomas().Values.ToList();
+        public static IReadOnlyList<Language> AvailableRecognizerLanguages => idiomas.Value.Values.ToList();
 
         public static OcrEngine TryCreateFromLanguage(Language language)
         {
-            var par = Idiomas().FirstOrDefault(p => string.Equals(p.Value.LanguageTag, language?.LanguageTag, StringComparison.OrdinalIgnoreCase)
+            var par = idiomas.Value.FirstOrDefault(p => string.Equals(p.Value.LanguageTag, language?.LanguageTag, StringComparison.OrdinalIgnoreCase)
                 || (language?.LanguageTag ?? "").StartsWith(p.Value.LanguageTag + "-", StringComparison.OrdinalIgnoreCase));
             return par.Key == null ? null : new OcrEngine(par.Key, par.Value);
         }
