@@ -631,8 +631,9 @@ namespace PaintDude
                     Restaurar.Guardar(Convert.FromBase64String(codificado),
                         dados.TryGetValue("name", out nome) ? nome as string : "",
                         temAlteracao, versao);
+                else if (temAlteracao) return;   // sem a foto, reabrir perderia o desenho
             }
-            catch { }
+            catch { if (temAlteracao) return; }
             Atualizador.AbrirNovo("--atualizado");
             podeFechar = true;
             Close();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -155,6 +156,17 @@ namespace PaintDude.Testes
             Restaurar.Guardar(File.ReadAllBytes(Bola()), "bola", true, "1.0.1");
             using (var w = new Aberta(atualizado: true))
                 Assert.True(Ajuda.Esperar(() => w.Titulo.StartsWith("*bola - PaintDude  (") && w.Titulo.EndsWith(" 1.0.1)")), w.Titulo);
+
+            // Se a página não dá a foto do desenho não salvo, a janela não reabre: o desenho fica.
+            using (var w = new Aberta())
+            {
+                w.Avaliar("PaintDudeDesktop.open('x.png', PaintDudeDesktop.snapshot().data, { unsaved: true })");
+                w.Avaliar("PaintDudeDesktop.snapshot = () => { throw new Error('falhou'); }");
+                var reabrir = w.Na(() => (Task)typeof(Janela).GetMethod("PerguntarReabrir", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w.Janela, new object[] { "1.0.1" }));
+                w.Responder(DialogResult.Yes);
+                Assert.True(reabrir.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal("*x - PaintDude", w.Titulo);
+            }
         }
 
         [Fact] // J15: confirm() da página vira caixa da janela; endereço de fora não sai do editor.

@@ -42,7 +42,8 @@ namespace PaintDude.Testes
                 });
             }
 
-            public void Dispose() { Environment.SetEnvironmentVariable("PAINTDUDE_SITE", null); ouvinte.Close(); }
+            // No Mono, Close sozinho deixa IsListening ligado e o laço acima gira sem parar.
+            public void Dispose() { Environment.SetEnvironmentVariable("PAINTDUDE_SITE", null); ouvinte.Stop(); ouvinte.Close(); }
         }
 
         [Fact] // Só https, e só o próprio site (o de PAINTDUDE_SITE quando há).
