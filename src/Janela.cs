@@ -406,7 +406,6 @@ namespace PaintDude
                 {
                     { "id", idObj }, { "result", resultado }, { "error", erro }
                 }));
-            await Task.CompletedTask;
         }
 
         // ---------------------------------------------------------- títulos

@@ -16,8 +16,6 @@ using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
-using Rect = Windows.Foundation.Rect;
-using SdImage = System.Drawing.Image;
 using SdPixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace PaintDude

@@ -95,7 +95,7 @@ namespace PaintDude {
             Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(pastaCarregador);
             try {
                 return Microsoft.Web.WebView2.Core.CoreWebView2Environment
-                    .GetAvailableBrowserVersionString((string)null, null);
+                    .GetAvailableBrowserVersionString(null, null);
             } catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) {
                 return "NÃO ENCONTRADO (o app avisa e oferece o link da Microsoft)";
             }
