@@ -306,10 +306,10 @@ namespace PaintDude
             try { msg = json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson); }
             catch { return; }
 
-            object idObj, respObj;
-            var metodo = msg.TryGetValue("method", out respObj) ? respObj as string : null;
-            var args = msg.TryGetValue("args", out respObj)
-                ? respObj as Dictionary<string, object> ?? new Dictionary<string, object>()
+            object idObj, valor;
+            var metodo = msg.TryGetValue("method", out valor) ? valor as string : null;
+            var args = msg.TryGetValue("args", out valor)
+                ? valor as Dictionary<string, object> ?? new Dictionary<string, object>()
                 : new Dictionary<string, object>();
             msg.TryGetValue("id", out idObj);
             object resultado = null;
@@ -324,7 +324,7 @@ namespace PaintDude
 
                     case "readFile":         // path → bytes, sem diálogo
                         {
-                            var caminho = args.TryGetValue("path", out respObj) ? respObj as string : null;
+                            var caminho = args.TryGetValue("path", out valor) ? valor as string : null;
                             // Só entrega o que o diálogo sancionou nesta sessão.
                             if (caminho != null && Caminhos.Conhecido(caminho) && File.Exists(caminho))
                                 resultado = new Dictionary<string, object>
@@ -344,7 +344,7 @@ namespace PaintDude
                         break;
 
                     case "copyText":         // texto → área de transferência
-                        resultado = Area.CopiarTexto(args.TryGetValue("text", out respObj) ? respObj as string ?? "" : "");
+                        resultado = Area.CopiarTexto(args.TryGetValue("text", out valor) ? valor as string ?? "" : "");
                         break;
 
                     case "readImage":        // o PNG que estiver na área → bytes, ou nada
@@ -355,7 +355,7 @@ namespace PaintDude
                     case "readText":
                         {
                             var imagemTexto = Convert.FromBase64String(
-                                args.TryGetValue("data", out respObj) ? respObj as string ?? "" : "");
+                                args.TryGetValue("data", out valor) ? valor as string ?? "" : "");
                             var texto = await Task.Run(() => LerTexto.Texto(imagemTexto));
                             resultado = new Dictionary<string, object> { { "text", texto } };
                             break;
@@ -366,18 +366,18 @@ namespace PaintDude
                         break;
 
                     case "command":          // atualizar, preferências, sobre
-                        string nomeCmd = args.TryGetValue("name", out respObj) ? respObj as string : null;
+                        string nomeCmd = args.TryGetValue("name", out valor) ? valor as string : null;
                         BeginInvoke(new Action(() => Comando(nomeCmd)));
                         resultado = true;
                         break;
 
                     case "__resposta":
-                        string token = args.TryGetValue("token", out respObj) ? respObj as string : null;
+                        string token = args.TryGetValue("token", out valor) ? valor as string : null;
                         TaskCompletionSource<object> resposta;
                         if (token != null && respostas.TryGetValue(token, out resposta))
                         {
                             respostas.Remove(token);
-                            resposta.TrySetResult(args.TryGetValue("value", out respObj) ? respObj : null);
+                            resposta.TrySetResult(args.TryGetValue("value", out valor) ? valor : null);
                         }
                         break;
 
@@ -390,9 +390,9 @@ namespace PaintDude
                         break;
 
                     case "state":
-                        nome = args.TryGetValue("name", out respObj) ? respObj as string ?? "" : "";
-                        sujo = args.TryGetValue("dirty", out respObj) && respObj is bool && (bool)respObj;
-                        if (args.TryGetValue("language", out respObj) && respObj is string codigo)
+                        nome = args.TryGetValue("name", out valor) ? valor as string ?? "" : "";
+                        sujo = args.TryGetValue("dirty", out valor) && valor is bool && (bool)valor;
+                        if (args.TryGetValue("language", out valor) && valor is string codigo)
                             Textos.Idioma = Textos.Escolher(codigo);   // o idioma escolhido na página
                         AtualizarTitulo();
                         resultado = true;

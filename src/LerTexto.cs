@@ -20,7 +20,7 @@ using SdPixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace PaintDude
 {
-    // O Leitor de Texto do Windows 10 11: motor do programa, os idiomas instalados, e a conversão do que ele viu em texto lido na ordem certa.
+    // O Leitor de Texto do Windows 10 e 11: motor do programa, os idiomas instalados, e a conversão do que ele viu em texto lido na ordem certa.
     internal static class LerTexto
     {
         private static readonly object trava = new object();
@@ -87,13 +87,13 @@ namespace PaintDude
                     g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
                     g.DrawImage(img, new Rectangle(0, 0, w, h), new Rectangle(0, 0, img.Width, img.Height), GraphicsUnit.Pixel);
                 }
-                var trava = quadro.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, SdPixelFormat.Format32bppArgb);
+                var bits = quadro.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, SdPixelFormat.Format32bppArgb);
                 try
                 {
                     bgra = new byte[w * h * 4];
-                    for (int y = 0; y < h; y++) Marshal.Copy(trava.Scan0 + y * trava.Stride, bgra, y * w * 4, w * 4); // Stride pode vir com folga: copia linha por linha
+                    for (int y = 0; y < h; y++) Marshal.Copy(bits.Scan0 + y * bits.Stride, bgra, y * w * 4, w * 4); // Stride pode vir com folga: copia linha por linha
                 }
-                finally { quadro.UnlockBits(trava); }
+                finally { quadro.UnlockBits(bits); }
             }
 
             var linhas = new List<List<Pedaco>>();
@@ -121,7 +121,7 @@ namespace PaintDude
         {
             if (motor != null) return motor;
             OcrEngine motorAtual = null;
-            Language ptBr = null, comum = null;
+            Language portugues = null, primeiro = null;
             foreach (Language idioma in OcrEngine.AvailableRecognizerLanguages)
             {
                 string tag = idioma.LanguageTag ?? "";
@@ -130,12 +130,12 @@ namespace PaintDude
                     motorAtual = OcrEngine.TryCreateFromLanguage(idioma);
                     if (motorAtual != null) break;
                 }
-                else if (ptBr == null && tag.StartsWith("pt", StringComparison.OrdinalIgnoreCase)) ptBr = idioma;
-                if (comum == null) comum = idioma;
+                else if (portugues == null && tag.StartsWith("pt", StringComparison.OrdinalIgnoreCase)) portugues = idioma;
+                if (primeiro == null) primeiro = idioma;
             }
-            if (motorAtual == null && ptBr != null) motorAtual = OcrEngine.TryCreateFromLanguage(ptBr);
+            if (motorAtual == null && portugues != null) motorAtual = OcrEngine.TryCreateFromLanguage(portugues);
             if (motorAtual == null) motorAtual = OcrEngine.TryCreateFromUserProfileLanguages();
-            if (motorAtual == null && comum != null) motorAtual = OcrEngine.TryCreateFromLanguage(comum);
+            if (motorAtual == null && primeiro != null) motorAtual = OcrEngine.TryCreateFromLanguage(primeiro);
             motor = motorAtual;
             return motor;
         }
