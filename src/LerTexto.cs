@@ -171,9 +171,9 @@ namespace PaintDude
             var pedacos = new List<Pedaco>();
             foreach (List<Pedaco> linha in linhas)
             {
-                var ps = linha.Where((Pedaco p) => !string.IsNullOrWhiteSpace(p.Texto)).OrderBy((Pedaco p) => p.Caixa.Left).ToList();
+                var ps = linha.Where(p => !string.IsNullOrWhiteSpace(p.Texto)).OrderBy(p => p.Caixa.Left).ToList();
                 if (ps.Count == 0) continue;
-                var alturas = ps.Select((Pedaco p) => p.Caixa.Height).OrderBy((float h) => h).ToList();
+                var alturas = ps.Select(p => p.Caixa.Height).OrderBy(h => h).ToList();
                 float altura = alturas[alturas.Count / 2];
                 var frase = new StringBuilder(ps[0].Texto.Trim());
                 RectangleF caixa = ps[0].Caixa;
@@ -208,7 +208,7 @@ namespace PaintDude
         public static string Juntar(IEnumerable<Pedaco> pedacos)
         {
             var linhas = new List<(RectangleF caixa, List<Pedaco> itens)>();
-            foreach (Pedaco p in pedacos.OrderBy((Pedaco p) => p.Caixa.Top + p.Caixa.Height / 2))
+            foreach (Pedaco p in pedacos.OrderBy(p => p.Caixa.Top + p.Caixa.Height / 2))
             {
                 int i = linhas.FindLastIndex(l => Math.Min(l.caixa.Bottom, p.Caixa.Bottom) - Math.Max(l.caixa.Top, p.Caixa.Top) > 0.5f * Math.Min(l.caixa.Height, p.Caixa.Height));
                 if (i >= 0) { linhas[i].itens.Add(p); linhas[i] = (RectangleF.Union(linhas[i].caixa, p.Caixa), linhas[i].itens); }
@@ -219,7 +219,7 @@ namespace PaintDude
             foreach (var l in linhas.OrderBy((l) => l.caixa.Top))
             {
                 var ps = l.itens.OrderBy((x) => x.Caixa.Left).ToList();
-                var alturas = ps.Select((x) => x.Caixa.Height).OrderBy((float h) => h).ToList();
+                var alturas = ps.Select((x) => x.Caixa.Height).OrderBy(h => h).ToList();
                 float altura = alturas[alturas.Count / 2];
                 var linha = new StringBuilder();
                 float? esquerda = null;
@@ -311,7 +311,7 @@ namespace PaintDude
         /// <summary>O print mais novo entregue a partir de desde, com dois segundos de folga.</summary>
         public static string MaisNova(DateTime desde)
         {
-            try { return new DirectoryInfo(Pasta).GetFiles(Prefixo + "*.png").Where((FileInfo f) => f.LastWriteTime >= desde.AddSeconds(-2)).OrderByDescending((FileInfo f) => f.LastWriteTime).FirstOrDefault()?.FullName; }
+            try { return new DirectoryInfo(Pasta).GetFiles(Prefixo + "*.png").Where(f => f.LastWriteTime >= desde.AddSeconds(-2)).OrderByDescending(f => f.LastWriteTime).FirstOrDefault()?.FullName; }
             catch { return null; }
         }
 

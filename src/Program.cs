@@ -24,7 +24,7 @@ namespace PaintDude
                 }
                 return 0;
             }
-            string[] arquivos = args.Where((string a) => !a.StartsWith("--")).ToArray();
+            string[] arquivos = args.Where(a => !a.StartsWith("--")).ToArray();
             if (!Instalacao.RodandoInstalado && !args.Contains("--sem-instalar") && Instalacao.InstalarEAbrir(arquivos)) return 0;
             if (Instalacao.RodandoInstalado)
             {
