@@ -6,12 +6,12 @@ using Xunit;
 
 namespace PaintDude.Testes
 {
-    // J1, J3, J4: instalar, desinstalar e o autoteste, com o PaintDude.exe de verdade.
+    // Instalar, desinstalar e o autoteste, com o PaintDude.exe de verdade.
     public class TestesInstalacao
     {
         private const string ChaveDesinstalar = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\PaintDude";
 
-        [Fact] // J1 e J3: a primeira vez instala, registra e abre a cópia instalada; desinstalar tira tudo.
+        [Fact] // A primeira vez instala, registra e abre a cópia instalada; desinstalar tira tudo.
         public void InstalaAbreEDesinstala()
         {
             string raiz = Path.Combine(Ajuda.Pasta, "instalacao"), instalado = Path.Combine(raiz, "PaintDude", "app", "PaintDude.exe");
@@ -34,7 +34,7 @@ namespace PaintDude.Testes
             Assert.Null(Registry.CurrentUser.OpenSubKey(ChaveDesinstalar));
         }
 
-        [Fact] // J4: --teste confere tudo e sai com 0.
+        [Fact] // --teste confere tudo e sai com 0.
         public void AutotesteSaiComZero()
         {
             using (var p = Ajuda.Rodar("--teste")) Assert.True(p.WaitForExit(120000));

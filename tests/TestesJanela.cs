@@ -15,7 +15,7 @@ namespace PaintDude.Testes
     {
         private static string Bola() => Ajuda.Desenho("bola.png", 400, 300, g => g.FillEllipse(new SolidBrush(Color.FromArgb(32, 48, 96)), 110, 60, 180, 180));
 
-        [Fact] // J2, J6: o arquivo da linha de comando chega à página, com o nome no título.
+        [Fact] // O arquivo da linha de comando chega à página, com o nome no título.
         public void AbreOArquivoDaLinhaDeComando()
         {
             using (var w = new Aberta(new[] { Bola() }))
@@ -27,7 +27,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J5: o pincel, com cor e tamanho, pelo mouse; o título ganha o *.
+        [Fact] // O pincel, com cor e tamanho, pelo mouse; o título ganha o *.
         public void PincelDesenhaEMarcaAlteracao()
         {
             using (var w = new Aberta(new[] { Bola() }))
@@ -46,7 +46,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J6, J7: abrir pelo diálogo, salvar em JPG pelo diálogo (pasta lembrada) e reabrir pelos recentes.
+        [Fact] // Abrir pelo diálogo, salvar em JPG pelo diálogo (pasta lembrada) e reabrir pelos recentes.
         public void AbreSalvaEReabre()
         {
             string bola = Bola(), salvo = Path.Combine(Ajuda.Pasta, "salvo.jpg");
@@ -69,7 +69,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J8: fechar com alterações pergunta; Cancelar fica, Não fecha.
+        [Fact] // Fechar com alterações pergunta; Cancelar fica, Não fecha.
         public void FecharComAlteracoesPergunta()
         {
             using (var w = new Aberta())
@@ -85,7 +85,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J9: Copiar imagem põe o desenho na área; Colar traz a imagem da área, e o desenho cresce.
+        [Fact] // Copiar imagem põe o desenho na área; Colar traz a imagem da área, e o desenho cresce.
         public void CopiaEColaImagem()
         {
             using (var w = new Aberta(new[] { Bola() }))
@@ -102,7 +102,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J10: Copiar texto lê o desenho e põe o texto na área de transferência.
+        [Fact] // Copiar texto lê o desenho e põe o texto na área de transferência.
         public void CopiaOTextoDoDesenho()
         {
             string escrito = Ajuda.Desenho("texto.png", 600, 120, g => g.DrawString("Olá, PaintDude!", new Font(FontFamily.GenericSansSerif, 24), Brushes.Black, 10, 30));
@@ -114,7 +114,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J11: sem PrintDude avisa e diz notInstalled; com um antigo, outdated.
+        [Fact] // Sem PrintDude avisa e diz notInstalled; com um antigo, outdated.
         public void PrintPedeOPrintDude()
         {
             using (var w = new Aberta())
@@ -135,7 +135,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J12: Remover fundo deixa a forma escura sobre fundo transparente.
+        [Fact] // Remover fundo deixa a forma escura sobre fundo transparente.
         public void RemoveOFundo()
         {
             using (var w = new Aberta(new[] { Bola() }))
@@ -150,7 +150,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J14: depois da atualização, o desenho guardado volta sem salvar e o título dá o aviso.
+        [Fact] // Depois da atualização, o desenho guardado volta sem salvar e o título dá o aviso.
         public void DesenhoVoltaDepoisDaAtualizacao()
         {
             Restaurar.Guardar(File.ReadAllBytes(Bola()), "bola", true, "1.0.1");
@@ -169,7 +169,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J15: confirm() da página vira caixa da janela; endereço de fora não sai do editor.
+        [Fact] // O confirm() da página vira caixa da janela; endereço de fora não sai do editor.
         public void CaixasDaPaginaEEnderecosDeFora()
         {
             using (var w = new Aberta())
@@ -187,7 +187,7 @@ namespace PaintDude.Testes
             }
         }
 
-        [Fact] // J16: sem o navegador, a caixa semWebView, e a janela fecha.
+        [Fact] // Sem o navegador, a caixa semWebView, e a janela fecha.
         public void SemNavegadorAvisaEFecha()
         {
             string path = Environment.GetEnvironmentVariable("PATH");

@@ -98,7 +98,7 @@ namespace PaintDude.Testes
             Assert.Null(Restaurar.Pegar());
         }
 
-        [Fact] // J13: com o interruptor desligado, a procura do relógio não vai ao site.
+        [Fact] // Com o interruptor desligado, a procura do relógio não vai ao site.
         public void InterruptorDesligadoParaAProcuraSozinha()
         {
             using (var site = new Site())
@@ -135,7 +135,7 @@ namespace PaintDude.Testes
             Assert.Equal("Primeira linha\tLonge\nSegunda linha", LerTexto.Texto(png));
         }
 
-        [Fact] // J11: o print mais novo a partir da hora pedida, com dois segundos de folga.
+        [Fact] // O print mais novo a partir da hora pedida, com dois segundos de folga.
         public void MaisNovaPegaOPrintCerto()
         {
             Directory.CreateDirectory(LigacaoPrintDude.Pasta);
